@@ -359,8 +359,7 @@ namespace AddAttachments
             }
             else
             {
-                // With a destination already given, destinationUrl stays unset, so
-                // GetDestinationUrl returns null.
+                this.destinationUrl = destinationurl;
                 successAction(this);
             }
         }
@@ -408,9 +407,7 @@ namespace AddAttachments
                             {
                                 StreamReader reader = new StreamReader(respUpload.GetResponseStream());
                                 var result = (JsonArray)JsonValue.Parse(reader.ReadToEnd());
-                                // Reported paths are whatever strings the service returns, with
-                                // their JSON quoting kept.
-                                succeded = result.Select(item => item.ToString()).ToList();
+                                succeded = result.Select(item => (string)item).ToList();
                             }
                         }
                         catch (Exception ex)
