@@ -46,11 +46,13 @@ namespace AddAttachments.Tests
                     this.requests.Add(line.Data);
                 }
             };
+            this.process.EnableRaisingEvents = true;
+            this.process.Exited += (sender, e) => started.TrySetResult(null);
             this.process.BeginOutputReadLine();
-            if (!started.Task.Wait(TimeSpan.FromSeconds(60)))
+            if (!started.Task.Wait(TimeSpan.FromSeconds(60)) || started.Task.Result == null)
             {
                 this.Dispose();
-                throw new TimeoutException("The site stand-in did not start: " + site);
+                throw new InvalidOperationException("The site stand-in did not start: " + site);
             }
             this.ListId = started.Task.Result;
         }
@@ -83,7 +85,10 @@ namespace AddAttachments.Tests
 
         public void Dispose()
         {
-            this.process.Kill();
+            if (!this.process.HasExited)
+            {
+                this.process.Kill();
+            }
             this.process.WaitForExit();
             if (Directory.Exists(this.Data))
             {
