@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace AddAttachments.Tests
 {
     /// <summary>
-    /// Runs the site stand-in (stubs/Site, built by the solution) on a free 127.0.0.1 port, with a
+    /// Runs the site stand-in (stubs/Site, which the test project builds) on a free 127.0.0.1 port, with a
     /// data folder of its own, until disposed.
     /// </summary>
     public sealed class Site : IDisposable
