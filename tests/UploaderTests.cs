@@ -52,17 +52,14 @@ namespace AddAttachments.Tests
         [Fact]
         public void PageInitAppMakesFolderAndUploadPageOfTheVersion()
         {
-            using (Site site = new Site())
+            foreach (var (options, page) in new[] { ("", "/_layouts/15/upload.aspx"), ("--version 14", "/_layouts/HPDiscussionBoard/upload.aspx") })
             {
-                PageFileUploader uploader = new PageFileUploader();
-                Assert.Null(Init((ok, fail) => uploader.Init(site.Web, null, null, true, ok, fail)));
-                AssertUploadPage(site, "/_layouts/15/upload.aspx", uploader);
-            }
-            using (Site site = new Site("--version 14"))
-            {
-                PageFileUploader uploader = new PageFileUploader();
-                Assert.Null(Init((ok, fail) => uploader.Init(site.Web, null, null, true, ok, fail)));
-                AssertUploadPage(site, "/_layouts/HPDiscussionBoard/upload.aspx", uploader);
+                using (Site site = new Site(options))
+                {
+                    PageFileUploader uploader = new PageFileUploader();
+                    Assert.Null(Init((ok, fail) => uploader.Init(site.Web, null, null, true, ok, fail)));
+                    AssertUploadPage(site, page, uploader);
+                }
             }
         }
 

@@ -26,6 +26,14 @@ string NewFolder(string url)
     return url;
 }
 
+async Task Save(string folder, string fileName, Stream content)
+{
+    using (var file = File.Create(Path.Combine(Disk(folder), fileName)))
+    {
+        await content.CopyToAsync(file);
+    }
+}
+
 app.Use(async (context, next) =>
 {
     context.Response.Headers["MicrosoftSharePointTeamServices"] = version + ".0.0.0";
@@ -66,10 +74,7 @@ app.MapPost(Site + "/_vti_bin/hpdb/hpdb.svc/UploadFile", async (HttpRequest requ
     {
         return Results.NotFound();
     }
-    using (var file = File.Create(Path.Combine(Disk(folder), fileName)))
-    {
-        await request.Body.CopyToAsync(file);
-    }
+    await Save(folder, fileName, request.Body);
     return Results.Json(new[] { folder + "/" + fileName });
 });
 
@@ -86,10 +91,7 @@ app.MapPost(Site + (version == "14" ? "/_layouts/HPDiscussionBoard/upload.aspx" 
     var saved = new List<string>();
     foreach (var part in (await request.ReadFormAsync()).Files)
     {
-        using (var file = File.Create(Path.Combine(Disk(RootFolder), part.FileName)))
-        {
-            await part.CopyToAsync(file);
-        }
+        await Save(RootFolder, part.FileName, part.OpenReadStream());
         saved.Add("1");
     }
     return Results.Json(saved);
