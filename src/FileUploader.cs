@@ -143,8 +143,7 @@ namespace AddAttachments
                 AsyncCallback respCallBack = new AsyncCallback((resultResp) =>
                 {
                     HttpWebRequest req = (HttpWebRequest)resultResp.AsyncState;
-                    // When there is no response, or the status is not OK, neither callback runs,
-                    // so the caller is never notified.
+                    // No response, or a status other than OK, goes to failAction.
                     if (req.HaveResponse)
                     {
                         try
@@ -157,6 +156,7 @@ namespace AddAttachments
                                 // This reads the response stream directly; the reader created
                                 // above is never used.
                                 var destinationUrls = (DestinationUrls)serializer.ReadObject(respUpload.GetResponseStream());
+                                respUpload.Close();
                                 ClientContext context = new ClientContext(webUrl);
                                 context.Load(context.Web);
                                 context.ExecuteQueryAsync((oo, aa) =>
@@ -171,11 +171,19 @@ namespace AddAttachments
                                 }
                                 );
                             }
+                            else
+                            {
+                                failAction(respUpload.StatusDescription);
+                            }
                         }
                         catch (Exception ex)
                         {
                             failAction(ex.Message);                            
                         }
+                    }
+                    else
+                    {
+                        failAction("No response");
                     }
                 });
                 requestDestinationUrl.BeginGetResponse(respCallBack, requestDestinationUrl);
@@ -262,6 +270,7 @@ namespace AddAttachments
                             // The response must be a JSON array; success requires every element to
                             // be the JSON string "1". An empty array counts as success.
                             var responseJson = (JsonArray)JsonValue.Parse(reader.ReadToEnd());
+                            respUpload.Close();
                                 succeded = true;
                             foreach (JsonValue value in responseJson)
                             {
@@ -346,13 +355,22 @@ namespace AddAttachments
                                 StreamReader reader = new StreamReader(respUpload.GetResponseStream());
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(string));
                                 this.destinationUrl = (string)serializer.ReadObject(respUpload.GetResponseStream());
+                                respUpload.Close();
                                 successAction(this);
+                            }
+                            else
+                            {
+                                failAction(respUpload.StatusDescription);
                             }
                         }
                         catch (Exception ex)
                         {
                             failAction(ex.Message);
                         }
+                    }
+                    else
+                    {
+                        failAction("No response");
                     }
                 });
                 requestAttachStorerFolder.BeginGetResponse(respCallBack, requestAttachStorerFolder);
@@ -388,8 +406,7 @@ namespace AddAttachments
             try
             {
                 KeyValuePair<string, byte[]> uploadFile = uploadFiles.First();
-                // The file name and folder go into the query string unencoded.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format(this.serviceUrl + "/UploadFile?fileName={0}&folder={1}", uploadFile.Key, this.destinationUrl));
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format(this.serviceUrl + "/UploadFile?fileName={0}&folder={1}", HttpUtility.UrlEncode(uploadFile.Key), HttpUtility.UrlEncode(this.destinationUrl)));
                 request.ContentType = "application/octet-stream";
                 request.Method = "POST";
                 MemoryStream memStream = new System.IO.MemoryStream();
@@ -407,6 +424,7 @@ namespace AddAttachments
                             {
                                 StreamReader reader = new StreamReader(respUpload.GetResponseStream());
                                 var result = (JsonArray)JsonValue.Parse(reader.ReadToEnd());
+                                respUpload.Close();
                                 succeded = result.Select(item => (string)item).ToList();
                             }
                         }

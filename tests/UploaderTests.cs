@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -134,7 +136,33 @@ namespace AddAttachments.Tests
                 Assert.Equal(new[] { Site.ListRoot + "/a.txt" }, Upload(uploader, "digest", Files));
                 Assert.Equal(Files[0].Value, File.ReadAllBytes(site.OnDisk(Site.ListRoot + "/a.txt")));
                 Assert.Empty(Upload(uploader, "digest", new List<KeyValuePair<string, byte[]>>()));
+                KeyValuePair<string, byte[]> named = new KeyValuePair<string, byte[]>("Q&A #1+2.txt", Files[0].Value);
+                Assert.Equal(new[] { Site.ListRoot + "/" + named.Key }, Upload(uploader, "digest", new List<KeyValuePair<string, byte[]>> { named }));
             }
+        }
+
+        [Fact]
+        public void InitsFailWhenTheServiceAnswersAnotherSuccessStatus()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (StreamReader request = new StreamReader(client.GetStream()))
+                    {
+                        while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        client.GetStream().Write(answer, 0, answer.Length);
+                    }
+                }
+            });
+            string web = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/sites/hp";
+            Assert.NotNull(Init((ok, fail) => new PageFileUploader().Init(web, null, null, false, ok, fail)));
+            Assert.NotNull(Init((ok, fail) => new ServiceFileUploader().Init(web, null, ok, fail)));
+            listener.Stop();
         }
     }
 }
