@@ -151,10 +151,7 @@ namespace AddAttachments
                             var respUpload = (HttpWebResponse)req.EndGetResponse(resultResp);
                             if (respUpload != null && respUpload.StatusCode == HttpStatusCode.OK)
                             {
-                                StreamReader reader = new StreamReader(respUpload.GetResponseStream());
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(DestinationUrls));
-                                // This reads the response stream directly; the reader created
-                                // above is never used.
                                 var destinationUrls = (DestinationUrls)serializer.ReadObject(respUpload.GetResponseStream());
                                 respUpload.Close();
                                 ClientContext context = new ClientContext(webUrl);
@@ -275,8 +272,6 @@ namespace AddAttachments
                             foreach (JsonValue value in responseJson)
                             {
                                     JsonValue oneValue = new JsonPrimitive("1");
-                                string first = value.ToString();
-                                    string second = oneValue.ToString();
                                     if (String.Compare(value.ToString(), oneValue.ToString(), StringComparison.OrdinalIgnoreCase) != 0)
                                     {
                                         succeded = false;
@@ -352,7 +347,6 @@ namespace AddAttachments
                             var respUpload = (HttpWebResponse)req.EndGetResponse(resultResp);
                             if (respUpload != null && respUpload.StatusCode == HttpStatusCode.OK)
                             {
-                                StreamReader reader = new StreamReader(respUpload.GetResponseStream());
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(string));
                                 this.destinationUrl = (string)serializer.ReadObject(respUpload.GetResponseStream());
                                 respUpload.Close();
