@@ -293,16 +293,16 @@ namespace AddAttachments
                 {
                     try
                     {
-                        HttpWebRequest request1 = (HttpWebRequest)result.AsyncState;
-                        Stream stream1 = request1.EndGetRequestStream(result);
+                        HttpWebRequest req = (HttpWebRequest)result.AsyncState;
+                        Stream requestStream = req.EndGetRequestStream(result);
                         // Rewinds the buffer, because writing left the position at the end.
                         memStream.Position = 0;
                         byte[] buffer = new byte[memStream.Length];
                         memStream.Read(buffer, 0, buffer.Length);
                         memStream.Close();
-                        stream1.Write(buffer, 0, buffer.Length);
-                        stream1.Close();
-                        request1.BeginGetResponse(respCallBack, request1);
+                        requestStream.Write(buffer, 0, buffer.Length);
+                        requestStream.Close();
+                        req.BeginGetResponse(respCallBack, req);
                     }
                     catch (Exception ex)
                     {
@@ -431,15 +431,15 @@ namespace AddAttachments
                 {
                     try
                     {
-                        HttpWebRequest request1 = (HttpWebRequest)result.AsyncState;
-                        Stream stream1 = request1.EndGetRequestStream(result);
+                        HttpWebRequest req = (HttpWebRequest)result.AsyncState;
+                        Stream requestStream = req.EndGetRequestStream(result);
                         memStream.Position = 0;
                         byte[] buffer = new byte[memStream.Length];
                         memStream.Read(buffer, 0, buffer.Length);
                         memStream.Close();
-                        stream1.Write(buffer, 0, buffer.Length);
-                        stream1.Close();
-                        request1.BeginGetResponse(respCallBack, request1);
+                        requestStream.Write(buffer, 0, buffer.Length);
+                        requestStream.Close();
+                        req.BeginGetResponse(respCallBack, req);
                     }
                     catch (Exception ex)
                     {
