@@ -148,12 +148,12 @@ namespace AddAttachments
                     {
                         try
                         {
-                            var respUpload = (HttpWebResponse)req.EndGetResponse(resultResp);
-                            if (respUpload != null && respUpload.StatusCode == HttpStatusCode.OK)
+                            var respDestinationUrl = (HttpWebResponse)req.EndGetResponse(resultResp);
+                            if (respDestinationUrl != null && respDestinationUrl.StatusCode == HttpStatusCode.OK)
                             {
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(DestinationUrls));
-                                var destinationUrls = (DestinationUrls)serializer.ReadObject(respUpload.GetResponseStream());
-                                respUpload.Close();
+                                var destinationUrls = (DestinationUrls)serializer.ReadObject(respDestinationUrl.GetResponseStream());
+                                respDestinationUrl.Close();
                                 ClientContext context = new ClientContext(webUrl);
                                 context.Load(context.Web);
                                 context.ExecuteQueryAsync((oo, aa) =>
@@ -170,7 +170,7 @@ namespace AddAttachments
                             }
                             else
                             {
-                                failAction(respUpload.StatusDescription);
+                                failAction(respDestinationUrl.StatusDescription);
                             }
                         }
                         catch (Exception ex)
@@ -344,17 +344,17 @@ namespace AddAttachments
                     {
                         try
                         {
-                            var respUpload = (HttpWebResponse)req.EndGetResponse(resultResp);
-                            if (respUpload != null && respUpload.StatusCode == HttpStatusCode.OK)
+                            var respDestinationUrl = (HttpWebResponse)req.EndGetResponse(resultResp);
+                            if (respDestinationUrl != null && respDestinationUrl.StatusCode == HttpStatusCode.OK)
                             {
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(string));
-                                this.destinationUrl = (string)serializer.ReadObject(respUpload.GetResponseStream());
-                                respUpload.Close();
+                                this.destinationUrl = (string)serializer.ReadObject(respDestinationUrl.GetResponseStream());
+                                respDestinationUrl.Close();
                                 successAction(this);
                             }
                             else
                             {
-                                failAction(respUpload.StatusDescription);
+                                failAction(respDestinationUrl.StatusDescription);
                             }
                         }
                         catch (Exception ex)
