@@ -29,7 +29,7 @@ namespace AddAttachments
                     this.destinationUrl = value;
                 }
             }
-        private string uploadUrl;
+        private string attachStoreId;
         /// <summary>
         /// The JSON key is "uploadUrl", but the value is used as the attachment list id when the
         /// uploader address is built.
@@ -39,11 +39,11 @@ namespace AddAttachments
         {
             get
             {
-                return uploadUrl;
+                return attachStoreId;
             }
             set
             {
-                this.uploadUrl = value;
+                this.attachStoreId = value;
             }
     }
 }
